@@ -23,7 +23,8 @@ public sealed class AccessPassword
     public string Salt { get; set; } = "";
     public string Hash { get; set; } = "";
 
-    private static readonly string FilePath = "C:\\ProgramData\\GalveVik\\access.json";
+    private static readonly string FilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalveVik", "access.json");
 
     public static AccessPassword Load()
     {

@@ -81,36 +81,4 @@ namespace GalveVik.Protocol
         HostFolderSelectFill = 0x000E,
         ClipboardRich = 0x000F,
     }
-
-    /// <summary>
-    /// Result of probing a remote-access host.
-    /// </summary>
-    public enum HostAccessProbe : int
-    {
-        /// <summary>The host is reachable and open.</summary>
-        Open = 0,
-        /// <summary>The host is reachable but asks for a password.</summary>
-        NeedsPassword = 1,
-        /// <summary>No conclusive answer yet.</summary>
-        Asking = 2,
-        /// <summary>The host is not reachable.</summary>
-        Closed = 3,
-    }
-
-    /// <summary>
-    /// Values are fixed integers, so reordering the members would change their meaning.
-    /// </summary>
-    public enum ClientAuthResult : int
-    {
-        NoAuth    = 0,
-        Ok        = 1,
-        Failed    = 2,
-        Cancelled = 3,
-    }
-
-    public enum ClipKind : int
-    {
-        Image = 1,
-        Files = 2,
-    }
 }

@@ -40,7 +40,8 @@ namespace GalveVik.Protocol
         /// <summary>
         /// Where the per-machine update URL is stored.
         /// </summary>
-        public static readonly string ConfigPath = @"C:\ProgramData\GalveVik\update-config.json";
+        public static readonly string ConfigPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalveVik", "update-config.json");
 
         public sealed class CheckResult
         {
