@@ -20,7 +20,8 @@ public static class LogConfig
     /// Also the only directory watched. The file may be missing at startup, and the flag then stays
     /// at its current value.
     /// </summary>
-    private const string DefaultConfigPath = @"C:\ProgramData\GalveVik\logging.json";
+    private static readonly string DefaultConfigPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalveVik", "logging.json");
     private static FileSystemWatcher? _watcher;
     private static bool _initialized;
     private static readonly object _initLock = new();

@@ -13,7 +13,8 @@ public static class Program
     public const int IdBytes = 64;
 
     // Primary log path; falls back to C:\Windows\Temp if ProgramData is unwritable.
-    private const string PrimaryDiagPath  = @"C:\ProgramData\GalveVik\gateway-startup.log";
+    private static readonly string PrimaryDiagPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalveVik", "gateway-startup.log");
     private const string FallbackDiagPath = @"C:\Windows\Temp\galvevik-gateway-startup.log";
 
     private static void Diag(string msg)
