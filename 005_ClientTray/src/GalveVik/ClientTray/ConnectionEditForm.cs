@@ -2,16 +2,17 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
+using GalveVik.Client;
 
 namespace GalveVik.ClientTray;
 
 /// <summary>
-/// Edits a ConnectionRow in place; the row changes only when OK is clicked, so Cancel leaves it as
+/// Edits a ConnectionProfile in place; the row changes only when OK is clicked, so Cancel leaves it as
 /// it was.
 /// </summary>
 sealed class ConnectionEditForm : Form
 {
-    private readonly ConnectionRow _row;
+    private readonly ConnectionProfile _row;
     private readonly TextBox _txtName;
     private readonly TextBox _txtHost;
     private readonly TextBox _txtPort;
@@ -23,7 +24,7 @@ sealed class ConnectionEditForm : Form
     private readonly Button _btnOk;
     private readonly Button _btnCancel;
 
-    public ConnectionEditForm(ConnectionRow row, bool autoProbeThumbprint)
+    public ConnectionEditForm(ConnectionProfile row, bool autoProbeThumbprint)
     {
         _row = row;
         Text = "Conexão";
@@ -161,8 +162,9 @@ sealed class ConnectionEditForm : Form
                 {
                     var x = cert as X509Certificate2 ?? new X509Certificate2(cert);
                     // The pin is the SHA-256 of the certificate as uppercase hex without
-                    // separators, the same form CommitFromUI stores.
-                    captured = x.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256);
+                    // separators, the same form CommitFromUI stores. Hashed from the raw bytes,
+                    // since Mono's GetCertHashString(SHA256) is not supported.
+                    captured = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(x.RawData));
                 }
                 // Accepts any certificate, including self-signed or mismatched ones, because the
                 // goal is only to read its hash.

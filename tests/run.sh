@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Builds the solution and runs every test: the .NET tests with dotnet test, then the tray's net48
+# tests with Mono under Xvfb (Windows Forms runs on Linux only that way).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet test GalveVik.slnx
+MONO_IOMAP=all xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    tests/GalveVik.ClientTray.Tests/bin/Debug/net48/GalveVik.ClientTray.Tests.dll
