@@ -37,7 +37,8 @@ public static class OperationsCatalog
 {
     /// <summary>Where the catalog writes on this process. Read on every
     /// event, so changing it redirects subsequent events.</summary>
-    public static string FilePath { get; set; } = @"C:\ProgramData\GalveVik\operations.log";
+    public static string FilePath { get; set; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalveVik", "operations.log");
 
     /// <summary>5 MB per log file before rotation.</summary>
     public const long MaxBytes = 5L * 1024 * 1024;
