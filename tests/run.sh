@@ -3,6 +3,7 @@
 # tests with Mono under Xvfb (Windows Forms runs on Linux only that way).
 set -euo pipefail
 cd "$(dirname "$0")/.."
-dotnet test GalveVik.slnx
+dotnet build GalveVik.slnx
+dotnet test GalveVik.slnx --no-build
 MONO_IOMAP=all xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/GalveVik.ClientTray.Tests/bin/Debug/net48/GalveVik.ClientTray.Tests.dll
