@@ -70,6 +70,7 @@ public sealed class GatewayWorker : BackgroundService
         var ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false);
         try
         {
+            var head = new byte[1 + Program.IdBytes];
             using (var handshake = CancellationTokenSource.CreateLinkedTokenSource(stop))
             {
                 handshake.CancelAfter(TimeSpan.FromSeconds(15));
@@ -78,16 +79,15 @@ public sealed class GatewayWorker : BackgroundService
                     ServerCertificate = cert,
                     EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                 }, handshake.Token);
-                var head = new byte[1 + Program.IdBytes];
                 await ssl.ReadExactlyAsync(head, handshake.Token);
-                var id = Encoding.UTF8.GetString(head, 1, Program.IdBytes).TrimEnd('\0');
-                switch (head[0])
-                {
-                    case (byte)'R': await RegistryAsync(ssl, remote, stop); break;
-                    case (byte)'H': await ParkAsync(id, ssl, stop); break;
-                    case (byte)'C': await JoinAsync(id, ssl, stop); break;
-                    default: _log.LogWarning("unknown tag 0x{Tag:X2} from {Remote}", head[0], remote); break;
-                }
+            }
+            var id = Encoding.UTF8.GetString(head, 1, Program.IdBytes).TrimEnd('\0');
+            switch (head[0])
+            {
+                case (byte)'R': await RegistryAsync(ssl, remote, stop); break;
+                case (byte)'H': await ParkAsync(id, ssl, stop); break;
+                case (byte)'C': await JoinAsync(id, ssl, stop); break;
+                default: _log.LogWarning("unknown tag 0x{Tag:X2} from {Remote}", head[0], remote); break;
             }
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -6,6 +6,7 @@ using Xunit;
 namespace GalveVik.Tests.HostCapture;
 
 /// <summary>What of the host's session code runs without Windows: user32 is absent here.</summary>
+[Collection("OperationsCatalog.FilePath")]
 public class HostCaptureTests
 {
     [Fact]

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace GalveVik.Tests.Protocol;
 
+[Collection("OperationsCatalog.FilePath")]
 public class RecordsAndFilesTests
 {
     [Fact]
