@@ -2,7 +2,7 @@ namespace GalveVik.Protocol;
 
 /// <summary>
 /// A pointer-copy tile: instead of pixels its data starts with the magic "P3C1" (the way
-/// <see cref="FastTileCodec"/> marks its tiles) and names a source rect already on screen. A frame
+/// <see cref="FastTileCodec"/> marks its tiles) and references an off-screen source. A frame
 /// holding one must paint in order, so <see cref="FrameBatchPlanner"/> cuts tile runs at it.
 /// </summary>
 public static class CopyRectTile

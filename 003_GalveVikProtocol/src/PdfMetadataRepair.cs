@@ -91,13 +91,12 @@ namespace GalveVik.Protocol
                 long prevXref = long.Parse(trailerM.Groups[1].Value);
 
                 // Body of the live /Info object.
-                Match objM = Regex.Match(
+                Match? objM = LastMatch(
                     text,
-                    @"(?<![0-9])" + infoNum + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj",
-                    RegexOptions.Singleline);
+                    @"(?s)(?<![0-9])" + infoNum + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj");
                 // The lookbehind keeps object 12 from matching inside "112 0 obj". The lazy body
                 // stops at the first endobj after the header.
-                if (!objM.Success) return null;
+                if (objM == null) return null;
 
                 string body = objM.Groups[1].Value;
                 int dictStart = body.IndexOf("<<", StringComparison.Ordinal);
@@ -190,11 +189,10 @@ namespace GalveVik.Protocol
             if (infoM == null) return (null, false);
             int infoNum = int.Parse(infoM.Groups[1].Value);
             int infoGen = int.Parse(infoM.Groups[2].Value);
-            Match objM = Regex.Match(
+            Match? objM = LastMatch(
                 text,
-                @"(?<![0-9])" + infoNum + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj",
-                RegexOptions.Singleline);
-            if (!objM.Success) return (null, false);
+                @"(?s)(?<![0-9])" + infoNum + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj");
+            if (objM == null) return (null, false);
             string body = objM.Groups[1].Value;
             Match m = Regex.Match(body, @"/" + key + @"\s*\(((?:[^()\\]|\\.)*)\)");
             if (m.Success) return (UnescapeLiteral(m.Groups[1].Value), false);

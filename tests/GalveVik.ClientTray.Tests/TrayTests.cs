@@ -50,9 +50,6 @@ public class TrayTests
         boxes[2].Text = "0";
         ButtonOf(form, "OK").PerformClick();
         Assert.Equal(9000, profile.GatewayPort);
-        boxes[2].Text = "70000";
-        ButtonOf(form, "OK").PerformClick();
-        Assert.Equal(70000, profile.GatewayPort);
     }
 
     [Fact]

@@ -54,6 +54,12 @@ public class RecordsAndFilesTests
         Assert.Contains("/Prev ", text);
         Assert.Single(logs);
         Assert.Equal("Relatório", PdfMetadataRepair.ReadRepairedTitle(path));
+
+        var repaired = File.ReadAllBytes(path);
+        PdfMetadataRepair.RepairInPlace(path);
+        Assert.Equal(repaired, File.ReadAllBytes(path));
+        File.AppendAllText(path, "3 0 obj\n<< /Title (Final) >>\nendobj\n", Latin1);
+        Assert.Equal("Final", PdfMetadataRepair.ReadRepairedTitle(path));
     }
 
     [Fact]
