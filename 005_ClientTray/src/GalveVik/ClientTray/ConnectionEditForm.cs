@@ -151,9 +151,10 @@ sealed class ConnectionEditForm : Form
     private static string ProbeGateway(string host, int port)
     {
         using var tcp = new TcpClient();
-        // Bounds the connect to 5 seconds; the handshake that follows has no timeout of its own.
+        // Bounds the connect to 5 seconds, and each read and write of the handshake that follows too.
         if (!tcp.ConnectAsync(host, port).Wait(TimeSpan.FromSeconds(5)))
             throw new TimeoutException($"connect timeout to {host}:{port}");
+        tcp.ReceiveTimeout = tcp.SendTimeout = 5000;
         string? captured = null;
         using var ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false,
             (sender, cert, chain, errors) =>
