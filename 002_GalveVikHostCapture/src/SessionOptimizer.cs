@@ -158,8 +158,10 @@ public sealed class SessionOptimizer : IDisposable
             // SPIF_UPDATEINIFILE here is what forces Windows to actually commit the wallpaper
             // change to the user's profile (registry HKCU\Control Panel\Desktop\WallPaper).
             // Without it, the change is in-memory only and the next login shows the
-            // previous wallpaper again.
-            return SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, path, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
+            // previous wallpaper again. The empty wallpaper of a session is kept in memory only,
+            // so a host that dies before Dispose leaves the profile's wallpaper as it was.
+            return SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, path,
+                path.Length == 0 ? SPIF_SENDCHANGE : SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
         }
         catch { return false; }
     }
@@ -238,20 +240,21 @@ public sealed class SessionOptimizer : IDisposable
         if (_wallpaperHidden && !string.IsNullOrEmpty(_savedWallpaperPath))
         {
             var ok = TrySetWallpaper(_savedWallpaperPath);
+            var err = ok ? 0 : Marshal.GetLastWin32Error();
             if (ok)
             {
                 _log($"[session-optimizer] wallpaper restored: '{_savedWallpaperPath}'");
             }
             else
             {
-                _log($"[session-optimizer] wallpaper restore FAILED (err {Marshal.GetLastWin32Error()})");
+                _log($"[session-optimizer] wallpaper restore FAILED (err {err})");
             }
             // v0.15: catalog row so the operator log shows the wallpaper put back.
             OperationsCatalog.Log("optimizer", "wallpaper_restore", ok ? "ok" : "fail",
                 new Dictionary<string, object?>
                 {
                     ["wallpaperPath"] = _savedWallpaperPath,
-                    ["win32Error"]    = ok ? 0 : Marshal.GetLastWin32Error(),
+                    ["win32Error"]    = err,
                 });
         }
 
@@ -260,19 +263,20 @@ public sealed class SessionOptimizer : IDisposable
         if (_effectsDisabled && _savedUiEffects is { } prev)
         {
             var ok = TrySetUiEffects(prev);
+            var err = ok ? 0 : Marshal.GetLastWin32Error();
             if (ok)
             {
                 _log($"[session-optimizer] UI effects restored to {prev}");
             }
             else
             {
-                _log($"[session-optimizer] UI effects restore FAILED (err {Marshal.GetLastWin32Error()})");
+                _log($"[session-optimizer] UI effects restore FAILED (err {err})");
             }
             OperationsCatalog.Log("optimizer", "effects_restore", ok ? "ok" : "fail",
                 new Dictionary<string, object?>
                 {
                     ["restoredTo"] = prev,
-                    ["win32Error"] = ok ? 0 : Marshal.GetLastWin32Error(),
+                    ["win32Error"] = err,
                 });
         }
     }
