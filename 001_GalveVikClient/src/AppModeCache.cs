@@ -44,16 +44,16 @@ public static class AppModeCache
     {
         foreach (var k in keys)
         {
-            if (!string.IsNullOrWhiteSpace(k) && RealSize.Contains(k)) { return false; }
+            if (!string.IsNullOrWhiteSpace(k) && RealSize.Contains(k)) { return true; }
         }
-        return true;
+        return false;
     }
 
     public static void SetFill(bool fill, params string?[] keys)
     {
         _realSize = LoadFrom(RealSizePath); // do disco atual: escritas do outro exe não se perdem
         bool dirty = false;
-        foreach (var k in keys) { if (!string.IsNullOrWhiteSpace(k)) { dirty |= fill ? RealSize.Remove(k) : RealSize.Add(k); } }
+        foreach (var k in keys) { if (!string.IsNullOrWhiteSpace(k)) { dirty |= fill ? RealSize.Add(k) : RealSize.Remove(k); } }
         if (dirty) { SaveTo(RealSizePath, RealSize); }
     }
 

@@ -57,7 +57,7 @@ internal static class ClientUpdater
     /// <summary>Aceita host puro OU URL completa (wss://host/ws/x); host final sempre sem esquema.</summary>
     private static string NormalizeHost(string? host) =>
         (host ?? "").Replace("wss://", "").Replace("ws://", "")
-            .Replace("https://", "").Replace("http://", "").TrimEnd('/');
+            .Replace("https://", "").Replace("http://", "").Split('/')[0];
 
     /// <summary>Consulta /api/version no portal conectado. Null = sem atualização (ou sem rede).</summary>
     public static async Task<UpdateInfo?> CheckAsync(string? portalHost)
@@ -106,14 +106,15 @@ internal static class ClientUpdater
 
     /// <summary>
     /// Abre o assistente (UpdateRunner) e baixa o instalador novo. true = download concluído e
-    /// entregue ao assistente (quem chama encerra o processo). Host dedicado: o assistente roda em
+    /// entregue ao assistente (quem chama encerra o processo); false também quando outro download
+    /// já está em curso (quem chama segue aberto). Host dedicado: o assistente roda em
     /// segundo plano (--background); cliente-usuário: mostra o guia visual dos passos.
     /// </summary>
     public static async Task<bool> StartUpdateAsync(string? updateUrl, Action<string>? log = null)
     {
         if (Interlocked.CompareExchange(ref _updateInProgress, 1, 0) != 0)
         {
-            return true; // já em curso
+            return false; // já em curso: quem chama não encerra o download dele
         }
         log ??= _ => { };
         if (string.IsNullOrWhiteSpace(updateUrl) || !IsHttps(updateUrl))

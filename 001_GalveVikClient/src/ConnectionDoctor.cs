@@ -21,13 +21,14 @@ public static class ConnectionDoctor
     /// </summary>
     public static async Task<Result> DiagnoseAsync(string gatewayHost, int gatewayPort)
     {
-        // Normaliza o host (pode vir com esquema /path por engano da config).
+        // Normaliza o host (pode vir com esquema /path ou :porta por engano da config).
         string host = (gatewayHost ?? string.Empty).Trim();
         if (host.Contains("://"))
         {
             host = host[(host.IndexOf("://", StringComparison.Ordinal) + 3)..];
         }
-        host = host.TrimEnd('/');
+        host = host.Split('/')[0];
+        if (host.IndexOf(':') > 0 && host.IndexOf(':') == host.LastIndexOf(':')) host = host[..host.IndexOf(':')];
         // A port of 0 falls back to 443.
         int port = gatewayPort == 0 ? 443 : gatewayPort;
 

@@ -11,8 +11,8 @@ namespace GalveVik.Client;
 /// </summary>
 public sealed class H264Decoder : IDisposable
 {
-    private const uint MFT_ENUM_FLAG_HARDWARE = 1u;
-    private const uint MFT_ENUM_FLAG_SYNCMFT = 2u;
+    private const uint MFT_ENUM_FLAG_HARDWARE = 4u;
+    private const uint MFT_ENUM_FLAG_SYNCMFT = 1u;
     private const uint MFT_ENUM_FLAG_SORTANDFILTER = 64u;
     /// <summary>
     /// HRESULTs compared against SharpGenException.ResultCode.Code, written as signed 32-bit
@@ -80,7 +80,9 @@ public sealed class H264Decoder : IDisposable
         // The runtime must be started before any MFTEnumEx or media-type call in
         // InitializeDecoder.
         MFRuntimeClient.EnsureStarted();
-        InitializeDecoder();
+        // A failed start releases the runtime reference and any transform already created.
+        try { InitializeDecoder(); }
+        catch { Dispose(); throw; }
     }
 
     public int Width => _width;
@@ -99,7 +101,7 @@ public sealed class H264Decoder : IDisposable
             MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_SORTANDFILTER,   // sync SW first (Microsoft H.264 decoder)
             MFT_ENUM_FLAG_SORTANDFILTER,
             MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_SORTANDFILTER,   // hardware
-            MFT_ENUM_FLAG_SYNCMFT | 4u | MFT_ENUM_FLAG_SORTANDFILTER,   // async as well
+            MFT_ENUM_FLAG_SYNCMFT | 2u | MFT_ENUM_FLAG_SORTANDFILTER,   // async as well
             0,
         };
         // The first flag set that enumerates at least one decoder wins. An exception counts as

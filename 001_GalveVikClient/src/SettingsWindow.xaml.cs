@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -129,8 +131,8 @@ public partial class SettingsWindow : ModalWindow
     {
         var candidates = new[]
         {
-            Path.Combine(AppContext.BaseDirectory, "connection.json"),
             ConfigPath,
+            Path.Combine(AppContext.BaseDirectory, "connection.json"),
         };
         var loaded = false;
         foreach (var path in candidates)
@@ -148,8 +150,12 @@ public partial class SettingsWindow : ModalWindow
                 TrustAnyBox.IsChecked = string.IsNullOrWhiteSpace(form.ThumbprintPin);
                 FullscreenBox.IsChecked = form.Fullscreen;
                 UserBox.Text = form.User ?? "";
+                // Salva cifrada para o usuário (DPAPI); um arquivo antigo ainda traz a senha em claro.
                 if (!string.IsNullOrEmpty(form.Password))
-                    PasswordBox.Password = form.Password;
+                {
+                    try { PasswordBox.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(form.Password), null, DataProtectionScope.CurrentUser)); }
+                    catch { PasswordBox.Password = form.Password; }
+                }
                 loaded = true;
                 break;
             }
@@ -182,7 +188,8 @@ public partial class SettingsWindow : ModalWindow
             Fullscreen = FullscreenBox.IsChecked == true,
             NoTls = false,
             User = string.IsNullOrWhiteSpace(UserBox.Text) ? null : UserBox.Text.Trim(),
-            Password = string.IsNullOrEmpty(PasswordBox.Password) ? null : PasswordBox.Password,
+            Password = string.IsNullOrEmpty(PasswordBox.Password) ? null
+                : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(PasswordBox.Password), null, DataProtectionScope.CurrentUser)),
         };
 
         try

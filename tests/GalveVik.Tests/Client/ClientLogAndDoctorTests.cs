@@ -60,6 +60,7 @@ public class ClientLogAndDoctorTests
     public async Task ConnectionDoctor_ChecksDnsTcpAndHealth()
     {
         Assert.Equal(new ConnectionDoctor.Result(true, "ok"), await ConnectionDoctor.DiagnoseAsync("http://127.0.0.1/", Health(200)));
+        Assert.True((await ConnectionDoctor.DiagnoseAsync("https://localhost:8443/portal/", Health(200))).Ok);
         var down = await ConnectionDoctor.DiagnoseAsync("127.0.0.1", Health(503));
         Assert.Equal((false, "Portal respondeu 503 — pode estar fora do ar."), (down.Ok, down.Message));
 

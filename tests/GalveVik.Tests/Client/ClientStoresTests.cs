@@ -89,11 +89,11 @@ public class ClientStoresTests
         var saved = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(Path.Combine(UserDir, "app-mode-ids.json")))!;
         Assert.Contains("Estoque", saved);
 
-        Assert.True(AppModeCache.IsFill("Vendas"));
-        AppModeCache.SetFill(false, "Vendas");
-        Assert.False(AppModeCache.IsFill("outro", "vendas"));
+        Assert.False(AppModeCache.IsFill("Vendas"));
         AppModeCache.SetFill(true, "Vendas");
-        Assert.True(AppModeCache.IsFill("Vendas"));
+        Assert.True(AppModeCache.IsFill("outro", "vendas"));
+        AppModeCache.SetFill(false, "Vendas");
+        Assert.False(AppModeCache.IsFill("Vendas"));
     }
 
     [Fact]
