@@ -50,9 +50,9 @@ public static class EndpointConnector
         else
         {
             // DNS failure is swallowed so the fallback IP can still be tried; with no fallback
-            // match this ends in WSAHOST_NOT_FOUND.
+            // match this ends in WSAHOST_NOT_FOUND. A cancellation reaches the caller.
             try { candidates.AddRange(await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false)); }
-            catch { /* DNS failed — fall through below, maybe the fallback IP still works */ }
+            catch when (!ct.IsCancellationRequested) { /* DNS failed — fall through below, maybe the fallback IP still works */ }
         }
 
         // DNS still resolves but the link is down, or the endpoint has no record — try the fallback too.

@@ -43,9 +43,10 @@ public static class EndpointConnector
         if (IPAddress.TryParse(host, out var direct)) candidates.Add(direct);
         else
         {
-            // A DNS failure is swallowed so the pinned IP below can still be tried.
+            // A DNS failure is swallowed so the pinned IP below can still be tried; a cancellation
+            // reaches the caller.
             try { candidates.AddRange(await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false)); }
-            catch { /* NameResolutionFailure with nothing at hand falls through to the pinned IP below */ }
+            catch when (!ct.IsCancellationRequested) { /* NameResolutionFailure with nothing at hand falls through to the pinned IP below */ }
         }
 
         // This is a case-insensitive substring match, so any host name containing the match string

@@ -124,12 +124,12 @@ public static class PdfMetadataRepair
             int size = int.Parse(sizeM.Groups[1].Value);
             long prevStart = long.Parse(startM.Groups[1].Value);
 
-            // The lookbehind stops "12 0 obj" from matching inside "112 0 obj".
-            var infoBody = Regex.Match(
+            // The lookbehind stops "12 0 obj" from matching inside "112 0 obj". The last body is
+            // the live one.
+            var infoBody = LastMatch(
                 text,
-                @"(?<![0-9])" + infoObj + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj",
-                RegexOptions.Singleline);
-            if (!infoBody.Success) return null;
+                @"(?s)(?<![0-9])" + infoObj + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj");
+            if (infoBody == null) return null;
 
             var bodyTxt = infoBody.Groups[1].Value;
             var dictStart = bodyTxt.IndexOf("<<", StringComparison.Ordinal);
@@ -200,7 +200,7 @@ public static class PdfMetadataRepair
 
     /// <summary>
     /// Resolve an Info dictionary text value. Returns the value plus a flag
-    /// for hex-encoded values (already decoded; do not pass through
+    /// for hex-encoded or UTF-16BE values (already decoded; do not pass through
     /// FixMojibake).
     /// </summary>
     private static (string? Value, bool IsHex) FindInfoString(string text, string key)
@@ -210,16 +210,21 @@ public static class PdfMetadataRepair
 
         int infoObj = int.Parse(infoM.Groups[1].Value);
         int infoGen = int.Parse(infoM.Groups[2].Value);
-        var infoBody = Regex.Match(
+        var infoBody = LastMatch(
             text,
-            @"(?<![0-9])" + infoObj + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj",
-            RegexOptions.Singleline);
-        if (!infoBody.Success) return (null, false);
+            @"(?s)(?<![0-9])" + infoObj + @"\s+" + infoGen + @"\s+obj\b(.*?)endobj");
+        if (infoBody == null) return (null, false);
         var dict = infoBody.Groups[1].Value;
 
         var strMatch = Regex.Match(dict, @"/" + key + @"\s*\(((?:[^()\\]|\\.)*)\)");
         if (strMatch.Success)
-            return (UnescapeLiteral(strMatch.Groups[1].Value), false);
+        {
+            var lit = UnescapeLiteral(strMatch.Groups[1].Value);
+            // A literal can hold UTF-16BE text behind the FE FF mark, read like a hex string.
+            return lit.StartsWith("\u00FE\u00FF", StringComparison.Ordinal)
+                ? (Encoding.BigEndianUnicode.GetString(Latin1.GetBytes(lit), 2, lit.Length - 2), true)
+                : (lit, false);
+        }
 
         var hexMatch = Regex.Match(dict, @"/" + key + @"\s*<([0-9A-Fa-f\s]+)>");
         if (hexMatch.Success)
@@ -285,6 +290,9 @@ public static class PdfMetadataRepair
                     case 'b': sb.Append('\b'); break;
                     case 'f': sb.Append('\f'); break;
                     case '(': case ')': case '\\': sb.Append(n); break;
+                    // A backslash before a line break continues the line: both are dropped.
+                    case '\r': if (i + 1 < lit.Length && lit[i + 1] == '\n') i++; break;
+                    case '\n': break;
                     default:
                         if (n >= '0' && n <= '7')
                         {

@@ -52,7 +52,7 @@ namespace GalveVik.Protocol
             {
                 var (title, hex) = FindInfoString(Latin1.GetString(File.ReadAllBytes(pdfPath)), "Title");
                 if (title == null) return null;
-                // Hex strings are not reinterpreted.
+                // Hex strings and UTF-16BE literals are not reinterpreted.
                 return hex ? title : FixMojibake(title);
             }
             catch
@@ -195,7 +195,14 @@ namespace GalveVik.Protocol
             if (objM == null) return (null, false);
             string body = objM.Groups[1].Value;
             Match m = Regex.Match(body, @"/" + key + @"\s*\(((?:[^()\\]|\\.)*)\)");
-            if (m.Success) return (UnescapeLiteral(m.Groups[1].Value), false);
+            if (m.Success)
+            {
+                string lit = UnescapeLiteral(m.Groups[1].Value);
+                // A literal can hold UTF-16BE text behind the FE FF mark, read like a hex string.
+                return lit.StartsWith("\u00FE\u00FF", StringComparison.Ordinal)
+                    ? (Encoding.BigEndianUnicode.GetString(Latin1.GetBytes(lit), 2, lit.Length - 2), true)
+                    : (lit, false);
+            }
             Match h = Regex.Match(body, @"/" + key + @"\s*<([0-9A-Fa-f\s]+)>");
             if (h.Success) return (DecodeHexString(h.Groups[1].Value), true);
             return (null, false);
@@ -250,6 +257,9 @@ namespace GalveVik.Protocol
                     case 'b': sb.Append('\b'); break;
                     case 'f': sb.Append('\f'); break;
                     case '(': case ')': case '\\': sb.Append(n); break;
+                    // A backslash before a line break continues the line: both are dropped.
+                    case '\r': if (i + 1 < lit.Length && lit[i + 1] == '\n') i++; break;
+                    case '\n': break;
                     // For unknown escapes the backslash is dropped and the char is kept.
                     default:
                         if (n >= '0' && n <= '7')

@@ -75,7 +75,7 @@ public sealed class UdpP2P : IDisposable
 
     static readonly System.Collections.Concurrent.ConcurrentDictionary<UdpP2P, byte> Live = new();
 
-    static (bool Value, DateTime Until) _worthCache;
+    static (bool Value, DateTime Until, string? Host) _worthCache;
 
     static UdpP2P()
     {
@@ -262,9 +262,9 @@ public sealed class UdpP2P : IDisposable
         // loopback path, and a cached answer from an earlier run must not
         // hide that.
         if (relayHost is null or "127.0.0.1" or "localhost" or "::1") return false;
-        // Decide once per network, not once per connection: the public
+        // Decide once per network and relay, not once per connection: the public
         // address does not change while the process runs. Memory only.
-        if (DateTime.UtcNow < _worthCache.Until) return _worthCache.Value;
+        if (DateTime.UtcNow < _worthCache.Until && _worthCache.Host == relayHost) return _worthCache.Value;
         var worth = true;
         try
         {
@@ -275,7 +275,7 @@ public sealed class UdpP2P : IDisposable
         }
         catch { /* unjudgeable: offer as before */ }
         // A failed probe is cached as well, as "worth offering", for 10 minutes.
-        _worthCache = (worth, DateTime.UtcNow.AddMinutes(10));
+        _worthCache = (worth, DateTime.UtcNow.AddMinutes(10), relayHost);
         return worth;
     }
 

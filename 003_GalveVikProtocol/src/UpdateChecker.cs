@@ -85,9 +85,7 @@ namespace GalveVik.Protocol
             if (manifestUrl.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ||
                 manifestUrl.StartsWith("\\\\") || (manifestUrl.Length >= 2 && manifestUrl[1] == ':'))
             {
-                // This test is case-sensitive while the check above is not, so "FILE:" would be
-                // passed to the file APIs as a raw path.
-                var path = manifestUrl.StartsWith("file:")
+                var path = manifestUrl.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
                     ? new Uri(manifestUrl).LocalPath
                     : manifestUrl;
                 raw = await File.ReadAllTextAsync(path, cancel).ConfigureAwait(false);
@@ -139,7 +137,7 @@ namespace GalveVik.Protocol
                 if (binary.Url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ||
                     binary.Url.StartsWith("\\\\") || (binary.Url.Length >= 2 && binary.Url[1] == ':'))
                 {
-                    var path = binary.Url.StartsWith("file:") ? new Uri(binary.Url).LocalPath : binary.Url;
+                    var path = binary.Url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? new Uri(binary.Url).LocalPath : binary.Url;
                     blob = await File.ReadAllBytesAsync(path, cancel).ConfigureAwait(false);
                     progress?.Report(blob.Length);
                 }
@@ -184,7 +182,7 @@ namespace GalveVik.Protocol
                     UseShellExecute = true,
                     Verb            = "runas",
                 };
-                var proc = Process.Start(psi) ?? throw new InvalidOperationException("Process.Start returned null");
+                using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Process.Start returned null");
                 // Blocks the calling thread until the installer exits.
                 proc.WaitForExit();
                 return proc.ExitCode;

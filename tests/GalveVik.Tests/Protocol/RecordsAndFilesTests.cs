@@ -72,6 +72,7 @@ public class RecordsAndFilesTests
 
         var latin = SmallPdf(@"Caf\351");
         Assert.Equal("Café", PdfMetadataRepair.RepairInPlace(latin));
+        Assert.Equal("Café", PdfMetadataRepair.ReadRepairedTitle(SmallPdf(@"\376\377\000C\000a\000f\000\351")));
 
         var notPdf = Path.Combine(TestSupport.TempDir(), "x.txt");
         File.WriteAllText(notPdf, new string('x', 100));
