@@ -28,7 +28,8 @@ public static class ConnectionDoctor
             host = host[(host.IndexOf("://", StringComparison.Ordinal) + 3)..];
         }
         host = host.Split('/')[0];
-        if (host.IndexOf(':') > 0 && host.IndexOf(':') == host.LastIndexOf(':')) host = host[..host.IndexOf(':')];
+        int colon = host.IndexOf(':');
+        if (colon > 0 && colon == host.LastIndexOf(':')) host = host[..colon];
         // A port of 0 falls back to 443.
         int port = gatewayPort == 0 ? 443 : gatewayPort;
 

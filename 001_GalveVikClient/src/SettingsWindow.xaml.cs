@@ -150,7 +150,7 @@ public partial class SettingsWindow : ModalWindow
                 TrustAnyBox.IsChecked = string.IsNullOrWhiteSpace(form.ThumbprintPin);
                 FullscreenBox.IsChecked = form.Fullscreen;
                 UserBox.Text = form.User ?? "";
-                // Salva cifrada para o usuário (DPAPI); um arquivo antigo ainda traz a senha em claro.
+                // A senha vem cifrada para o usuário (DPAPI, ver OnSave); um arquivo antigo ainda a traz em claro.
                 if (!string.IsNullOrEmpty(form.Password))
                 {
                     try { PasswordBox.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(form.Password), null, DataProtectionScope.CurrentUser)); }
