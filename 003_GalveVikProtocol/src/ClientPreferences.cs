@@ -12,7 +12,7 @@ public sealed class ClientPreferences
     /// <summary>
     /// Matches CurrentSchemaVersion. A body without the field reads as 1.
     /// </summary>
-    [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; set; } = 1;
+    [JsonPropertyName("schemaVersion")] public int SchemaVersion { get; set; } = CurrentSchemaVersion;
     [JsonPropertyName("profileName")] public string? ProfileName { get; set; }
     [JsonPropertyName("preferredMonitorIndex")] public int PreferredMonitorIndex { get; set; }
     [JsonPropertyName("preferredWidth")] public uint PreferredWidth { get; set; }

@@ -54,8 +54,8 @@ namespace GalveVik.Protocol
                         // Trava de sanidade — uma mensagem desorientada (SignalR ainda me criptografa enquanto o
                         // túnel morre e remonta) NÃO pode nos fazer criar milhares de pastas vazias nem gastar
                         // gigabytes com o `resize` de arquivos de tamanho absurdo.
-                        if (m.Items.Count > 2000 || m.TopLevel.Count > 2000 ||
-                            m.Items.Any(i => i.Size < 0 || i.Size > 256L * 1024 * 1024) || m.TotalBytes > 256L * 1024 * 1024)
+                        if (m.Items.Count > ClipboardTransfer.MaxItems || m.TopLevel.Count > ClipboardTransfer.MaxItems ||
+                            m.Items.Any(i => i.Size < 0 || i.Size > ClipboardTransfer.MaxTotalBytes) || m.TotalBytes > ClipboardTransfer.MaxTotalBytes)
                         {
                             _log?.Invoke($"clipboard: transfer refused (too big/invalid: {m.Items.Count} items)");
                             return null;
@@ -87,7 +87,6 @@ namespace GalveVik.Protocol
                                 // them with FileMode.Open; a chunk for a missing file would throw
                                 // and abandon the transfer.
                                 using var create = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.Read);
-                                _ = create;
                             }
                         }
                         _m = m;
@@ -112,7 +111,7 @@ namespace GalveVik.Protocol
                         _received += p.Data.Length;
                         // Exceeding the running total abandons the transfer even though each chunk
                         // fit its own item.
-                        if (_received > 256L * 1024 * 1024) { Abandon(); return null; }
+                        if (_received > ClipboardTransfer.MaxTotalBytes) { Abandon(); return null; }
                         // Already validated at Begin, so the null-forgiving operator cannot fail
                         // here.
                         var rel = ClipboardTransfer.SafeRelative(e.Path)!;

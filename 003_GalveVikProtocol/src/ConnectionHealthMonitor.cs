@@ -37,8 +37,7 @@ public sealed class ConnectionHealthMonitor
 
     public ConnectionHealthMonitor()
     {
-        var now = DateTime.UtcNow.Ticks;
-        _connectionStartedTicks = now;
+        _connectionStartedTicks = DateTime.UtcNow.Ticks;
         // Until the first frame, the gap is measured from construction or Reset time.
         _lastFrameTicks = 0;
     }
@@ -69,8 +68,8 @@ public sealed class ConnectionHealthMonitor
         // Ticks are 100 ns, so 10,000,000 ticks make one second. Example: a 35,000,000-tick gap is
         // 3.5 s.
         var gapSec = lastFrame > 0
-            ? (now - lastFrame) / 10000000.0
-            : (now - connStarted) / 10000000.0;
+            ? (now - lastFrame) / (double)TimeSpan.TicksPerSecond
+            : (now - connStarted) / (double)TimeSpan.TicksPerSecond;
 
         // With the defaults, no frame for 3 s after start is Stuck directly, skipping Poor,
         // because grace and stuck share the same no-frame test.
@@ -99,9 +98,9 @@ public sealed class ConnectionHealthMonitor
             var now = DateTime.UtcNow.Ticks;
             var lastFrame = Interlocked.Read(in _lastFrameTicks);
             if (lastFrame > 0)
-                return (now - lastFrame) / 10000000.0;
+                return (now - lastFrame) / (double)TimeSpan.TicksPerSecond;
             var connStarted = Interlocked.Read(in _connectionStartedTicks);
-            return (now - connStarted) / 10000000.0;
+            return (now - connStarted) / (double)TimeSpan.TicksPerSecond;
         }
     }
 

@@ -30,13 +30,13 @@ public static class FastTileCodec
     private const byte OpRun = 0xc0;
     private const byte OpRgb = 0xfe;
 
-    private static System.ReadOnlySpan<byte> Magic => "P3Q1"u8;
+    private static ReadOnlySpan<byte> Magic => "P3Q1"u8;
 
-    public static bool IsFastTile(System.ReadOnlySpan<byte> data) =>
+    public static bool IsFastTile(ReadOnlySpan<byte> data) =>
         data.Length >= 4 && data.Slice(0, 4).SequenceEqual(Magic);
 
     /// <summary>Server: QOI + zlib-fastest one tile of a packed W×H BGR frame.</summary>
-    public static byte[] Encode(System.ReadOnlySpan<byte> frame, int stride, int x, int y, int w, int h)
+    public static byte[] Encode(ReadOnlySpan<byte> frame, int stride, int x, int y, int w, int h)
     {
         // A zero or negative size is rejected before the w * h * 4 buffer size is computed from
         // it.
@@ -91,7 +91,7 @@ public static class FastTileCodec
 
             // DecodeQoi builds a new array, so scratch can go back to the pool while the result
             // lives on.
-            return DecodeQoi(new System.ReadOnlySpan<byte>(scratch, 0, n), w, h);
+            return DecodeQoi(new ReadOnlySpan<byte>(scratch, 0, n), w, h);
         }
         finally
         {
@@ -106,7 +106,7 @@ public static class FastTileCodec
     // OpRun    (0xc0|len-1):   repeat previous pixel 1..62
     // OpRgb    (0xfe, r, g, b): full triple
 
-    private static int EncodeQoi(System.ReadOnlySpan<byte> frame, int stride, int x0, int y0, int w, int h, byte[] o)
+    private static int EncodeQoi(ReadOnlySpan<byte> frame, int stride, int x0, int y0, int w, int h, byte[] o)
     {
         Span<byte> caR = stackalloc byte[64];
         Span<byte> caG = stackalloc byte[64];
@@ -196,7 +196,7 @@ public static class FastTileCodec
         return bufLen;
     }
 
-    private static byte[] DecodeQoi(System.ReadOnlySpan<byte> d, int w, int h)
+    private static byte[] DecodeQoi(ReadOnlySpan<byte> d, int w, int h)
     {
         var o = new byte[w * h * 3];
         Span<byte> caR = stackalloc byte[64];

@@ -38,8 +38,8 @@ public static class FileFromServerPayload
 
         // This is the exact size. For example, a first, non-last chunk with the 5-byte name
         // "a.txt" and 100 data bytes needs 21+2+5+100 = 128 bytes.
-        var approx = 4 + 8 + 8 + 1 + (isFirst ? 2 + nameBytes.Length : 0) + (isLast ? HashSizeBytes : 0) + data.Length;
-        var buffer = new byte[approx];
+        var size = 4 + 8 + 8 + 1 + (isFirst ? 2 + nameBytes.Length : 0) + (isLast ? HashSizeBytes : 0) + data.Length;
+        var buffer = new byte[size];
 
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(0, 4), transferId);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(4, 8), totalSize);

@@ -26,7 +26,7 @@ public sealed class FrameMessage
     public void Write(Stream stream)
     {
         // The header is six u32 fields in the order listed above, 24 bytes in all.
-        Span<byte> header = stackalloc byte[24];
+        Span<byte> header = stackalloc byte[P3RPProtocol.HeaderSize];
         BitConverter.TryWriteBytes(header[..4], MagicFrame);
         BitConverter.TryWriteBytes(header[4..8], Version);
         BitConverter.TryWriteBytes(header[8..12], FrameId);
@@ -40,12 +40,12 @@ public sealed class FrameMessage
     /// Reads one frame or null on clean EOF.
     public static FrameMessage? Read(Stream stream)
     {
-        var header = new byte[24];
-        var got = ReadExact(stream, header, 0, 24);
+        var header = new byte[P3RPProtocol.HeaderSize];
+        var got = ReadExact(stream, header, 0, header.Length);
         // Zero bytes before the header is a clean end. A stream that ends partway through the
         // header is an error.
         if (got == 0) return null; // clean EOF
-        if (got != 24) throw new InvalidDataException($"Truncated header: {got}/24 bytes");
+        if (got != header.Length) throw new InvalidDataException($"Truncated header: {got}/{header.Length} bytes");
 
         var magic = BitConverter.ToUInt32(header, 0);
         if (magic != MagicFrame)

@@ -64,13 +64,12 @@ public sealed class InputMessage
         }
         // Header and payload go out as one contiguous write from a pooled
         // buffer, so a message is never split across two stream writes.
-        var combined = Payload;
-        int total = HeaderSize + combined.Length;
+        int total = HeaderSize + Payload.Length;
         byte[] buffer = ArrayPool<byte>.Shared.Rent(total);
         try
         {
             header.CopyTo(buffer);
-            combined.CopyTo(buffer, HeaderSize);
+            Payload.CopyTo(buffer, HeaderSize);
             stream.Write(buffer, 0, total);
         }
         finally

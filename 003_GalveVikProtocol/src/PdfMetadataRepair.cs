@@ -12,10 +12,10 @@ namespace GalveVik.Protocol
     public static class PdfMetadataRepair
     {
         /// <summary>
-        /// Code page 28591 is ISO-8859-1. Bytes 0–255 map one to one to U+0000–U+00FF, so text
-        /// indices equal file byte offsets and re-encoding gives back the same bytes.
+        /// ISO-8859-1. Bytes 0–255 map one to one to U+0000–U+00FF, so text indices equal file
+        /// byte offsets and re-encoding gives back the same bytes.
         /// </summary>
-        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        private static readonly Encoding Latin1 = Encoding.Latin1;
         private static readonly UTF8Encoding Utf8Strict = new UTF8Encoding(false, true);
         private static readonly string[] TextKeys = { "Title", "Author", "Subject", "Keywords" };
 
