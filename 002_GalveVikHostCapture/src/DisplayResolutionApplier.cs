@@ -209,11 +209,11 @@ public static class DisplayResolutionApplier
         // Distance is |dw|+|dh|. For a 1922x1080 target, a 1920x1080 mode scores 2. OrderBy is
         // stable, so ties keep enumeration order. Sizes can repeat across refresh rates. Only the
         // first candidate is tried; the other four are only reported.
-        var (W2, H2) = topCandidates[0];
+        var (fallbackW, fallbackH) = topCandidates[0];
 
         // after still carries 32 bpp and the dmFields set above, so only the size changes.
-        after.dmPelsWidth = W2;
-        after.dmPelsHeight = H2;
+        after.dmPelsWidth = fallbackW;
+        after.dmPelsHeight = fallbackH;
         // The fallback is committed without a CDS_TEST pass and without reading the mode back.
         // Success rests on this return code alone.
         var fallbackRegistry = ChangeDisplaySettings(ref after, CDS_UPDATEREGISTRY);
@@ -223,13 +223,13 @@ public static class DisplayResolutionApplier
             {
                 ["requestedW"] = w,
                 ["requestedH"] = h,
-                ["appliedW"] = W2,
-                ["appliedH"] = H2,
-                ["deltaPx"] = Math.Abs(W2 - w) + Math.Abs(H2 - h),
+                ["appliedW"] = fallbackW,
+                ["appliedH"] = fallbackH,
+                ["deltaPx"] = Math.Abs(fallbackW - w) + Math.Abs(fallbackH - h),
                 ["testCode"] = FormatCdsCode(testResult),
             });
-            return new Result(true, W2, H2, requestedW, requestedH,
-                $"CDS_TEST={FormatCdsCode(testResult)} for {w}x{h} → fell back to closest {W2}x{H2} (Δ={Math.Abs(W2 - w) + Math.Abs(H2 - h)} px)",
+            return new Result(true, fallbackW, fallbackH, requestedW, requestedH,
+                $"CDS_TEST={FormatCdsCode(testResult)} for {w}x{h} → fell back to closest {fallbackW}x{fallbackH} (Δ={Math.Abs(fallbackW - w) + Math.Abs(fallbackH - h)} px)",
                 CdsTestReturnCode: testResult, CdsUpdateRegistryCode: fallbackRegistry, SupportedModeCount: modes.Count,
                 TopClosestCandidates: topCandidates);
         }
@@ -238,13 +238,13 @@ public static class DisplayResolutionApplier
         {
             ["requestedW"] = w,
             ["requestedH"] = h,
-            ["fallbackW"] = W2,
-            ["fallbackH"] = H2,
+            ["fallbackW"] = fallbackW,
+            ["fallbackH"] = fallbackH,
             ["testCode"] = FormatCdsCode(testResult),
             ["fallbackCode"] = FormatCdsCode(fallbackRegistry),
         });
         return new Result(false, before.dmPelsWidth, before.dmPelsHeight, requestedW, requestedH,
-            $"CDS_TEST={FormatCdsCode(testResult)} for {w}x{h}; fallback {W2}x{H2} also failed: {FormatCdsCode(fallbackRegistry)}",
+            $"CDS_TEST={FormatCdsCode(testResult)} for {w}x{h}; fallback {fallbackW}x{fallbackH} also failed: {FormatCdsCode(fallbackRegistry)}",
             CdsTestReturnCode: testResult, CdsUpdateRegistryCode: fallbackRegistry, SupportedModeCount: modes.Count,
             TopClosestCandidates: topCandidates);
     }

@@ -5,7 +5,7 @@ namespace GalveVik.Host.Capture;
 using GalveVik.Protocol;
 
 /// <summary>
-/// v0.6: per-session performance knobs that the host can flip on for the duration of a
+/// Per-session performance knobs that the host can flip on for the duration of a
 /// remote-control session and restore on disconnect:
 ///
 ///   • Wallpaper hidden — the desktop background is set to empty for the session and the
@@ -91,7 +91,7 @@ public sealed class SessionOptimizer : IDisposable
         if (!string.IsNullOrWhiteSpace(Snapshot.Notes))
         {
             _log("[session-optimizer] " + Snapshot.Notes);
-            // v0.15: catalog entry on activation so the operator log mirrors what the
+            // Catalog entry on activation so the operator log mirrors what the
             // capture pipeline got torqued.
             OperationsCatalog.Ok("optimizer", "session_apply", new Dictionary<string, object?>
             {
@@ -249,7 +249,7 @@ public sealed class SessionOptimizer : IDisposable
             {
                 _log($"[session-optimizer] wallpaper restore FAILED (err {err})");
             }
-            // v0.15: catalog row so the operator log shows the wallpaper put back.
+            // Catalog row so the operator log shows the wallpaper put back.
             OperationsCatalog.Log("optimizer", "wallpaper_restore", ok ? "ok" : "fail",
                 new Dictionary<string, object?>
                 {
