@@ -5,8 +5,8 @@ using System.Threading;
 
 namespace GalveVik.Gateway;
 
-/// <summary>=p50-z94 / z96: Master switch for ALL gateway diag logging.
-/// Default = ON (z96 - diag helps us debug field issues). Operators
+/// <summary>Master switch for ALL gateway diag logging.
+/// Default = ON (diag helps us debug field issues). Operators
 /// who want to silence per-invocation diag (e.g. on a hot server)
 /// flip `enabled` to false in C:\ProgramData\GalveVik\logging.json
 /// - the watcher reloads within ~1 second with no restart required.</summary>

@@ -19,7 +19,7 @@ public static class Program
 
     private static void Diag(string msg)
     {
-        // =p50-z94: short-circuit when operator has disabled diag in
+        // Short-circuit when operator has disabled diag in
         // C:\ProgramData\GalveVik\logging.json (default = enabled).
         if (!LogConfig.Enabled) return;
         // Round-trip "O" local timestamp plus pid, so lines from successive service starts can be
@@ -49,7 +49,7 @@ public static class Program
 
     public static async Task<int> Main(string[] args)
     {
-        // p50-z43: catch-all for pre-host failures so a config / DI
+        // Catch-all for pre-host failures so a config / DI
         // exception doesn't disappear without a trace (the host's own
         // exception logger isn't wired up yet at that point). Writes
         // to the same diag files as Diag().
