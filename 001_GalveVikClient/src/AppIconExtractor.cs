@@ -3,7 +3,7 @@ using System.Drawing;
 namespace GalveVik.Client;
 
 /// <summary>
-/// Extrai o ícone de um executável como PNG (RDS-07/RDS-08 — os slots do portal exibem o ícone de
+/// Extrai o ícone de um executável como PNG (os slots do portal exibem o ícone de
 /// cada aplicativo ao lado do nome; quem publica por este cliente é quem extrai). Duas armadilhas:
 /// a imagem TEM de ser PNG (o portal + view do complemento PHP decodificam em Base64 e detectam
 /// PNG/JPEG/GIF sem MIME de volta — um .ico num <img> server-side não aparece), e

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace GalveVik.Client;
 
 /// <summary>
-/// Memória LOCAL do "modo aplicativo" por App-ID (RDS-07). O portal usa esse fato (ícone 🖥 vs 📄)
+/// Memória LOCAL do "modo aplicativo" por App-ID. O portal usa esse fato (ícone 🖥 vs 📄)
 /// para agir:
 /// - COM fato: clique direto — se o slot ainda é app, conecta só o programa; se ficou área de trabalho,
 ///   a conexão é recusada ("aplicativo indisponível no catálogo.");
@@ -20,17 +20,17 @@ public static class AppModeCache
 
     private static HashSet<string>? _set;
 
-    // RDS-08 — lista INVERTIDA: por padrão o app é exibido INTEIRO, centralizado, sem esticar nem
+    // Lista INVERTIDA: por padrão o app é exibido INTEIRO, centralizado, sem esticar nem
     // preencher o quadro (o portal manda startflags=0x40 → runonce). Só os App-IDs marcados aqui vão
     // pelo caminho antigo (best-effort fill, sem runonce). Marcar é puramente local: mexer NÃO
     // reconecta nada — a troca vale no próximo clique. Persiste entre execuções.
-    private static readonly string RealSizePath = Path.Combine(
+    private static readonly string FillIdsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalveVik", "app-mode-realsize-ids.json");
 
-    private static HashSet<string>? _realSize;
+    private static HashSet<string>? _fillIds;
 
     private static HashSet<string> Set => _set ??= LoadFrom(FilePath);
-    private static HashSet<string> RealSize => _realSize ??= LoadFrom(RealSizePath);
+    private static HashSet<string> FillIds => _fillIds ??= LoadFrom(FillIdsPath);
 
     private static HashSet<string> LoadFrom(string path)
     {
@@ -44,17 +44,17 @@ public static class AppModeCache
     {
         foreach (var k in keys)
         {
-            if (!string.IsNullOrWhiteSpace(k) && RealSize.Contains(k)) { return true; }
+            if (!string.IsNullOrWhiteSpace(k) && FillIds.Contains(k)) { return true; }
         }
         return false;
     }
 
     public static void SetFill(bool fill, params string?[] keys)
     {
-        _realSize = LoadFrom(RealSizePath); // do disco atual: escritas do outro exe não se perdem
+        _fillIds = LoadFrom(FillIdsPath); // do disco atual: escritas do outro exe não se perdem
         bool dirty = false;
-        foreach (var k in keys) { if (!string.IsNullOrWhiteSpace(k)) { dirty |= fill ? RealSize.Add(k) : RealSize.Remove(k); } }
-        if (dirty) { SaveTo(RealSizePath, RealSize); }
+        foreach (var k in keys) { if (!string.IsNullOrWhiteSpace(k)) { dirty |= fill ? FillIds.Add(k) : FillIds.Remove(k); } }
+        if (dirty) { SaveTo(FillIdsPath, FillIds); }
     }
 
     /// <summary>True se algum dos ids (DBid do portal e/ou nome) é conhecido como modo aplicativo.</summary>

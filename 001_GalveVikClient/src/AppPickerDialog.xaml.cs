@@ -6,7 +6,7 @@ using GalveVik.Protocol;
 namespace GalveVik.Client;
 
 /// <summary>
-/// Lista de aplicativos PUBLICADOS de uma máquina (RDS-07). Primeiro item: TODA a área de
+/// Lista de aplicativos PUBLICADOS de uma máquina. Primeiro item: TODA a área de
 /// trabalho — o cliente também pode executar qualquer programa que esteja nela.
 /// </summary>
 public partial class AppPickerDialog : ModalWindow

@@ -30,7 +30,7 @@ internal static class ClientUpdater
 
     /// <summary>
     /// Host dedicado/servidor: tem configuração de SERVIDOR (instâncias do registry OU opção
-    /// ServerMode) — atualizar deve reabrir/reaparecer na TRAY, nunca na tela (FleetUpdate1 §5).
+    /// ServerMode) — atualizar deve reabrir/reaparecer na TRAY, nunca na tela.
     /// </summary>
     public static bool IsDedicatedHost()
     {

@@ -53,13 +53,13 @@ namespace GalveVik.Client
             {
                 Text = message,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = (System.Windows.Media.Brush)r["P3TextDim"],
+                Foreground = (Brush)r["P3TextDim"],
                 FontSize = 13.5,
                 LineHeight = 21,
                 Margin = new Thickness(0, 0, 0, 22),
             });
 
-            var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             // Both null and an empty string drop the Cancel button, which is how ShowInfo gets a
             // single OK.
             if (!string.IsNullOrEmpty(cancelText))

@@ -13,7 +13,7 @@ public sealed class HubConfig
     private static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "GalveVik");
-    private static readonly string Path_ = Path.Combine(Dir, "hub.json");
+    private static readonly string FilePath = Path.Combine(Dir, "hub.json");
 
     [JsonPropertyName("gatewayHost")]
     public string GatewayHost { get; set; } = "remote.gateway.example";
@@ -38,10 +38,10 @@ public sealed class HubConfig
         {
             // A missing, unreadable, or null-deserializing file falls back to defaults. Property
             // names match case-insensitively.
-            if (File.Exists(Path_))
+            if (File.Exists(FilePath))
             {
                 var cfg = JsonSerializer.Deserialize<HubConfig>(
-                    File.ReadAllText(Path_),
+                    File.ReadAllText(FilePath),
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 // A stale endpoint is repaired and saved before the config is returned.
                 if (cfg != null) { cfg.HealStaleEndpoint(); return cfg; }
@@ -74,11 +74,11 @@ public sealed class HubConfig
             var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
             // Writing to a temp file first means an interrupted write leaves the existing file
             // intact.
-            var tmp = Path_ + ".tmp";
+            var tmp = FilePath + ".tmp";
             File.WriteAllText(tmp, json);
             // File.Replace needs an existing destination, so the first save uses Move instead.
-            if (File.Exists(Path_)) File.Replace(tmp, Path_, null);
-            else File.Move(tmp, Path_);
+            if (File.Exists(FilePath)) File.Replace(tmp, FilePath, null);
+            else File.Move(tmp, FilePath);
         }
         catch { }
     }

@@ -23,28 +23,28 @@ public static class IconWriter
         }
         // The entry holds one byte per side; 256 or more, and a zero or negative value read from
         // the high bit, all become 0, which means 256.
-        byte bw = (byte)(w >= 256 || w <= 0 ? 0 : w);  // no ICO, 0 == 256
-        byte bh = (byte)(h >= 256 || h <= 0 ? 0 : h);
+        byte widthByte = (byte)(w >= 256 || w <= 0 ? 0 : w);  // no ICO, 0 == 256
+        byte heightByte = (byte)(h >= 256 || h <= 0 ? 0 : h);
         using var ms = new MemoryStream();
-        using var bw2 = new BinaryWriter(ms);
+        using var writer = new BinaryWriter(ms);
         // ICONDIR (6 bytes)
-        bw2.Write((short)0);   // reserved
+        writer.Write((short)0);   // reserved
         // Type 1 marks an icon; 2 would be a cursor, whose entry fields carry a hotspot instead of
         // planes and bit depth.
-        bw2.Write((short)1);   // type = icon
-        bw2.Write((short)1);   // count = 1 imagem
+        writer.Write((short)1);   // type = icon
+        writer.Write((short)1);   // count = 1 imagem
         // ICONDIRENTRY (16 bytes)
-        bw2.Write(bw);              // largura (0 = 256)
-        bw2.Write(bh);              // altura  (0 = 256)
-        bw2.Write((byte)0);    // paleta de cores (0 = sem)
-        bw2.Write((byte)0);    // reserved
-        bw2.Write((short)1);   // color planes
-        bw2.Write((short)32);  // bits por pixel
-        bw2.Write(png.Length); // tamanho dos dados PNG
+        writer.Write(widthByte);   // largura (0 = 256)
+        writer.Write(heightByte);  // altura  (0 = 256)
+        writer.Write((byte)0);    // paleta de cores (0 = sem)
+        writer.Write((byte)0);    // reserved
+        writer.Write((short)1);   // color planes
+        writer.Write((short)32);  // bits por pixel
+        writer.Write(png.Length); // tamanho dos dados PNG
         // The single image starts right after the 6-byte header and one 16-byte entry, at 22;
         // adding a second entry would shift this offset.
-        bw2.Write(22);         // offset = 6 (header) + 16 (entry)
-        bw2.Write(png);
+        writer.Write(22);         // offset = 6 (header) + 16 (entry)
+        writer.Write(png);
         return ms.ToArray();
     }
 }

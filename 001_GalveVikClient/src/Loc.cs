@@ -23,7 +23,7 @@ public static class Loc
     }
 
     /// <summary>Traduz uma chave pela tabela do idioma ativo. Chave desconhecida → ela mesma.</summary>
-    public static string T(string key) => S.TryGetValue(key, out var v)
+    public static string T(string key) => Strings.TryGetValue(key, out var v)
         ? (Current == "en" ? v.En : v.Pt)
         : key;
 
@@ -31,7 +31,7 @@ public static class Loc
     /// Keys compare ordinally, so case and accents must match exactly; a mistyped key shows up on
     /// screen as the raw key text.
     /// </summary>
-    private static readonly Dictionary<string, (string Pt, string En)> S = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, (string Pt, string En)> Strings = new(StringComparer.Ordinal)
     {
         // Hub
         ["hub.thisMachine"]    = ("ESTA MÁQUINA", "THIS MACHINE"),

@@ -1,6 +1,6 @@
 namespace GalveVik.Client;
 
-/// <summary>The applications a machine publishes (RDS-07), as the app picker lists them.</summary>
+/// <summary>The applications a machine publishes, as the app picker lists them.</summary>
 public static class PublishedAppsClient
 {
     /// <summary>One published slot; IconUrl is a portal path or an absolute URL of its PNG.</summary>

@@ -48,7 +48,7 @@ public partial class SettingsWindow : ModalWindow
         var codec = string.IsNullOrEmpty(p.PreferredCodec) ? "h264" : p.PreferredCodec;
         for (int i = 0; i < CodecBox.Items.Count; i++)
         {
-            if (CodecBox.Items[i] is System.Windows.Controls.ComboBoxItem it &&
+            if (CodecBox.Items[i] is ComboBoxItem it &&
                 it.Content as string == codec)
             { CodecBox.SelectedIndex = i; break; }
         }

@@ -57,7 +57,7 @@ internal static class SystemUpdater
         // A missing or unreadable status file starts from defaults, so a fresh machine still gets
         // a failure counter and relaunch list.
         var status = UpdateStatusFile.TryRead() ?? new UpdateStatusFile();
-        var mine = Mine();
+        var installed = InstalledVersion();
         string? target = null;
         try
         {
@@ -66,9 +66,9 @@ internal static class SystemUpdater
             target = root.RootElement.TryGetProperty("latest", out var latest) ? latest.GetString() : null;
             // Missing, non-string or unparseable "latest" counts as nothing to do, as does an
             // equal or older version; only a strictly newer release proceeds.
-            if (!Version.TryParse(target, out var pub) || pub <= mine)
+            if (!Version.TryParse(target, out var pub) || pub <= installed)
             {
-                log($"[sysupdate] nada a fazer: instalada {mine}, publicada {target ?? "?"}");
+                log($"[sysupdate] nada a fazer: instalada {installed}, publicada {target ?? "?"}");
                 // An "atualizado" result is kept until a newer release appears, so the post-update
                 // outcome stays visible across later checks.
                 if (status.State != "atualizado") { status.State = "atual"; status.Detail = null; status.Save(); }
@@ -114,10 +114,10 @@ internal static class SystemUpdater
             }).ToList();
             status.State = "baixando";
             status.Target = target;
-            status.From = mine.ToString();
+            status.From = installed.ToString();
             status.Detail = "0%";
             status.Save();
-            log($"[sysupdate] {mine} → {target}; reabrir depois: {string.Join("; ", running.Select(r => $"sessão {r.Session}{(r.Elevated ? " elevado" : "")} '{r.Args}'"))}");
+            log($"[sysupdate] {installed} → {target}; reabrir depois: {string.Join("; ", running.Select(r => $"sessão {r.Session}{(r.Elevated ? " elevado" : "")} '{r.Args}'"))}");
 
             // ---- Download to a fresh directory.
             var dir = Path.Combine(UpdateStatusFile.Dir, Guid.NewGuid().ToString("N"));
@@ -160,23 +160,23 @@ internal static class SystemUpdater
         // A missing or non-numeric code becomes -1, which is treated as a failure.
         var code = i >= 0 && i + 1 < args.Length && int.TryParse(args[i + 1], out var c) ? c : -1;
         var status = UpdateStatusFile.TryRead() ?? new UpdateStatusFile();
-        var mine = Mine();
+        var installed = InstalledVersion();
 
         // Success needs both an accepted exit code (0, or 3010 for reboot required) and this
         // running exe being at least the target version.
-        var adopted = Version.TryParse(status.Target, out var want) && mine >= want;
+        var adopted = Version.TryParse(status.Target, out var want) && installed >= want;
         if ((code == 0 || code == 3010) && adopted)
         {
             status.State = "atualizado";
-            status.Detail = $"{status.From} → {mine}";
+            status.Detail = $"{status.From} → {installed}";
             status.Failures = 0;
             status.LastFailureUtc = null;
             status.Save();
-            log($"[postupdate] atualizado para {mine} (instalador {code})");
+            log($"[postupdate] atualizado para {installed} (instalador {code})");
         }
         else
         {
-            log($"[postupdate] instalação falhou (código {code}, versão {mine})");
+            log($"[postupdate] instalação falhou (código {code}, versão {installed})");
             Fail(status, code == 1618 ? "outra instalação do Windows em andamento" : $"instalador terminou com código {code}");
         }
 
@@ -196,9 +196,9 @@ internal static class SystemUpdater
                     continue;
                 }
                 // Ensures the relaunched app starts with --background, adding it only once.
-                var args2 = r.Args.Contains("--background", StringComparison.OrdinalIgnoreCase) ? r.Args : (r.Args + " --background").Trim();
-                var pid = UserSession.SpawnInSession((uint)r.Session, exe, args2, r.Elevated, m => log("[postupdate] " + m));
-                log($"[postupdate] reaberto na sessão {r.Session} (pid {pid}{(r.Elevated ? ", elevado" : "")}) '{args2}'");
+                var relaunchArgs = r.Args.Contains("--background", StringComparison.OrdinalIgnoreCase) ? r.Args : (r.Args + " --background").Trim();
+                var pid = UserSession.SpawnInSession((uint)r.Session, exe, relaunchArgs, r.Elevated, m => log("[postupdate] " + m));
+                log($"[postupdate] reaberto na sessão {r.Session} (pid {pid}{(r.Elevated ? ", elevado" : "")}) '{relaunchArgs}'");
             }
             catch (Exception ex) { log($"[postupdate] reabrir na sessão {r.Session} falhou: {ex.Message}"); }
         }
@@ -316,7 +316,7 @@ internal static class SystemUpdater
         throw new InvalidOperationException($"não consegui iniciar o instalador (Win32 {Marshal.GetLastWin32Error()})");
     }
 
-    private static Version Mine() => Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0, 0);
+    private static Version InstalledVersion() => Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0, 0);
     /// <summary>
     /// Falls back to the exe name beside the app's base directory when the process path is unknown.
     /// </summary>

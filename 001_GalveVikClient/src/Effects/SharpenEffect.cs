@@ -23,11 +23,11 @@ public sealed class SharpenEffect : ShaderEffect
     // shader constant registers: c0 = strength, c2 = radius.
     public static readonly DependencyProperty AmountProperty = DependencyProperty.Register(
         nameof(Amount), typeof(double), typeof(SharpenEffect),
-        (PropertyMetadata)new UIPropertyMetadata(0.5, PixelShaderConstantCallback(0)));
+        new UIPropertyMetadata(0.5, PixelShaderConstantCallback(0)));
 
     public static readonly DependencyProperty RadiusProperty = DependencyProperty.Register(
         nameof(Radius), typeof(double), typeof(SharpenEffect),
-        (PropertyMetadata)new UIPropertyMetadata(1.0, PixelShaderConstantCallback(2)));
+        new UIPropertyMetadata(1.0, PixelShaderConstantCallback(2)));
 
     public SharpenEffect()
     {
