@@ -1,18 +1,17 @@
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 using GalveVik.Client;
 
 namespace GalveVik.ClientTray;
 
 /// <summary>
-/// Edits a ConnectionProfile in place; the row changes only when OK is clicked, so Cancel leaves it as
-/// it was.
+/// Edits a ConnectionProfile in place; the profile changes only when OK is clicked, so Cancel leaves it
+/// as it was.
 /// </summary>
 sealed class ConnectionEditForm : Form
 {
-    private readonly ConnectionProfile _row;
+    private readonly ConnectionProfile _profile;
     private readonly TextBox _txtName;
     private readonly TextBox _txtHost;
     private readonly TextBox _txtPort;
@@ -24,9 +23,9 @@ sealed class ConnectionEditForm : Form
     private readonly Button _btnOk;
     private readonly Button _btnCancel;
 
-    public ConnectionEditForm(ConnectionProfile row, bool autoProbeThumbprint)
+    public ConnectionEditForm(ConnectionProfile profile, bool autoProbeThumbprint)
     {
-        _row = row;
+        _profile = profile;
         Text = "Conexão";
         Size = new Size(560, 380);
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -77,14 +76,14 @@ sealed class ConnectionEditForm : Form
         AcceptButton = _btnOk;
         CancelButton = _btnCancel;
 
-        // Preenche campos com valores do row
-        _txtName.Text = row.Name;
-        _txtHost.Text = row.GatewayHost;
-        _txtPort.Text = row.GatewayPort.ToString();
-        _txtTunnel.Text = row.TunnelId;
-        _txtThumbprint.Text = row.ThumbprintPin;
-        _chkNoTls.Checked = row.NoTls;
-        _chkFullscreen.Checked = row.Fullscreen;
+        // Preenche campos com valores do perfil
+        _txtName.Text = profile.Name;
+        _txtHost.Text = profile.GatewayHost;
+        _txtPort.Text = profile.GatewayPort.ToString();
+        _txtTunnel.Text = profile.TunnelId;
+        _txtThumbprint.Text = profile.ThumbprintPin;
+        _chkNoTls.Checked = profile.NoTls;
+        _chkFullscreen.Checked = profile.Fullscreen;
 
         // Auto-probe quando o usuario sai de campo host (se vazio)
         if (autoProbeThumbprint)
@@ -101,17 +100,17 @@ sealed class ConnectionEditForm : Form
 
     private void CommitFromUI()
     {
-        _row.Name = _txtName.Text.Trim();
-        _row.GatewayHost = _txtHost.Text.Trim();
+        _profile.Name = _txtName.Text.Trim();
+        _profile.GatewayHost = _txtHost.Text.Trim();
         // Falls back to 9000 on non-numeric, zero or negative input; ports above 65535 are kept as
         // typed.
-        _row.GatewayPort = int.TryParse(_txtPort.Text, out var p) && p > 0 ? p : 9000;
-        _row.TunnelId = _txtTunnel.Text.Trim();
+        _profile.GatewayPort = int.TryParse(_txtPort.Text, out var p) && p > 0 ? p : 9000;
+        _profile.TunnelId = _txtTunnel.Text.Trim();
         // Normalizes to bare uppercase hex, so "ab:cd ef" is saved as "ABCDEF" and both pasted
         // styles compare equal.
-        _row.ThumbprintPin = _txtThumbprint.Text.Trim().Replace(":", "").Replace(" ", "").ToUpperInvariant();
-        _row.NoTls = _chkNoTls.Checked;
-        _row.Fullscreen = _chkFullscreen.Checked;
+        _profile.ThumbprintPin = _txtThumbprint.Text.Trim().Replace(":", "").Replace(" ", "").ToUpperInvariant();
+        _profile.NoTls = _chkNoTls.Checked;
+        _profile.Fullscreen = _chkFullscreen.Checked;
     }
 
     private async Task ProbeThumbprintAsync()
@@ -161,11 +160,10 @@ sealed class ConnectionEditForm : Form
             {
                 if (cert is not null)
                 {
-                    var x = cert as X509Certificate2 ?? new X509Certificate2(cert);
                     // The pin is the SHA-256 of the certificate as uppercase hex without
                     // separators, the same form CommitFromUI stores. Hashed from the raw bytes,
                     // since Mono's GetCertHashString(SHA256) is not supported.
-                    captured = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(x.RawData));
+                    captured = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(cert.GetRawCertData()));
                 }
                 // Accepts any certificate, including self-signed or mismatched ones, because the
                 // goal is only to read its hash.
