@@ -211,8 +211,8 @@ public static class OperationsCatalog
             {
                 var src = i == 1 ? FilePath : $"{FilePath}.{i - 1}";
                 var dst = $"{FilePath}.{i}";
-                if (File.Exists($"{dst}")) File.Delete(dst);
-                if (File.Exists($"{src}")) File.Move(src, dst);
+                if (File.Exists(dst)) File.Delete(dst);
+                if (File.Exists(src)) File.Move(src, dst);
             }
         }
         catch

@@ -106,7 +106,7 @@ namespace GalveVik.Protocol
 
             var respBuf = new byte[respLen];
             read = await ReadExactAsync(ssl, respBuf, (int)respLen, cancel).ConfigureAwait(false);
-            if (read != (int)respLen) return new RegistryResponse { Ok = false, Status = "truncated response" };
+            if (read != respLen) return new RegistryResponse { Ok = false, Status = "truncated response" };
 
             // Fields missing from the JSON keep their defaults, e.g. Ok false, P2P false, Entries
             // null.
