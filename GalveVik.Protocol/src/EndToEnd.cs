@@ -43,10 +43,8 @@ public static class EndToEnd
     /// <summary>SHA-256 fingerprint of the certificate, as hex.</summary>
     public static string Thumbprint(X509Certificate cert)
     {
-        // The certificate is copied into an X509Certificate2 only when needed for the hash API.
         // The result is 64 uppercase hex characters.
-        var c = cert as X509Certificate2 ?? new X509Certificate2(cert);
-        return c.GetCertHashString(HashAlgorithmName.SHA256);
+        return cert.GetCertHashString(HashAlgorithmName.SHA256);
     }
 
     /// <summary>Viewer side: performs the TLS handshake over the plain socket INSIDE the relay as a *client* and verifies

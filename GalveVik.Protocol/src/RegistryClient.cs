@@ -123,8 +123,7 @@ namespace GalveVik.Protocol
             if (cert == null) return false;
             try
             {
-                using var c2 = new X509Certificate2(cert);
-                string actual = c2.GetCertHashString(HashAlgorithmName.SHA256);
+                string actual = cert.GetCertHashString(HashAlgorithmName.SHA256);
                 return string.Equals(actual, _expectedThumbprint.Replace(":", "").Trim(), StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
