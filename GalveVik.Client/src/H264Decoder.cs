@@ -252,10 +252,10 @@ public sealed class H264Decoder : IDisposable
                     // With no size reported, a 1920x1080 fallback gives 8,294,400 bytes for RGB32
                     // or 3,110,400 for NV12.
                     if (_width == 0) UpdateDimensions();
-                    int w2 = _width > 0 ? _width : 1920;
-                    int h2 = _height > 0 ? _height : 1080;
+                    int width = _width > 0 ? _width : 1920;
+                    int height = _height > 0 ? _height : 1080;
                     // RGB32 = 4 bytes/pixel, NV12 = 1.5 bytes/pixel
-                    bufSize = _outputIsRgb32 ? (w2 * h2 * 4) : (w2 * h2 * 3 / 2);
+                    bufSize = _outputIsRgb32 ? (width * height * 4) : (width * height * 3 / 2);
                 }
                 // Alignment must be a power of two. For example, 24 & 23 = 16, which is non-zero,
                 // so 16 is used.
@@ -266,7 +266,7 @@ public sealed class H264Decoder : IDisposable
                 sample = MediaFactory.MFCreateSample();
                 sample.AddBuffer(extMem);
             }
-            var out_ = new OutputDataBuffer
+            var outputBuffer = new OutputDataBuffer
             {
                 StreamID = 0,
                 Sample = sample,
@@ -274,11 +274,11 @@ public sealed class H264Decoder : IDisposable
             };
             try
             {
-                _decoder.ProcessOutput(ProcessOutputFlags.None, 1, ref out_, out var status);
+                _decoder.ProcessOutput(ProcessOutputFlags.None, 1, ref outputBuffer, out var status);
                 if (TraceVerbose)
                 {
                     try { System.IO.File.AppendAllText(@"C:\ProgramData\GalveVik\debug-h264\decoder-trace.log",
-                        $"[{DateTime.Now:O}]   ProcessOutput OK status={status} dbStatus={out_.Status} sampleNotNull={out_.Sample != null}\n"); } catch { }
+                        $"[{DateTime.Now:O}]   ProcessOutput OK status={status} dbStatus={outputBuffer.Status} sampleNotNull={outputBuffer.Sample != null}\n"); } catch { }
                 }
             }
             catch (SharpGen.Runtime.SharpGenException comEx)
@@ -305,7 +305,7 @@ public sealed class H264Decoder : IDisposable
                 // Any other HRESULT propagates to the caller.
                 throw;
             }
-            sample = out_.Sample;
+            sample = outputBuffer.Sample;
             // A successful call can still produce no sample, which counts as no frame.
             if (sample == null) { extMem?.Dispose(); return (0, 0); }
             var buf = sample.GetBufferByIndex(0);
